@@ -1,7 +1,8 @@
 /*
  * Builds one changelog entry from a dictionary of strings. Version and the update channel are read
  * directly, and a third value is parsed as a JSON object of strings. Its optional entries fill the
- * four change-text properties. All properties are set only in the constructor.
+ * four change-text properties; the server and client versions and an optional additional message
+ * are read directly too. All properties are set only in the constructor.
  */
 using System;
 using System.Collections.Generic;
@@ -10,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace de.torlelix.TorleLix_NG.Updater
 {
-    public class ChangelogInfo
+    public partial class ChangelogInfo
     {
         private string _version;
         private UpdateChannel _visible;
@@ -39,6 +40,10 @@ namespace de.torlelix.TorleLix_NG.Updater
                 Bugfixes = changes[StringTable.GetString(754)];
             if (changes.ContainsKey(StringTable.GetString(771)))
                 RemovedFeatures = changes[StringTable.GetString(771)];
+
+            ServerVersion = data["serverVersion"];
+            ClientVersion = data["clientVersion"];
+            AdditionalMessage = data.ContainsKey("addition_message") ? data["addition_message"] : null;
         }
 
         public string Version
