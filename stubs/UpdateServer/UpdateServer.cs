@@ -97,7 +97,6 @@ namespace Stubs
         private byte[] Answer(HttpListenerRequest request)
         {
             var path = Uri.UnescapeDataString(request.Url.AbsolutePath.Substring(new Uri(_prefix).AbsolutePath.Length)).TrimStart('/');
-            var releases = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(Path.Combine(_folder, "catalogue.json")));
 
             if (path.StartsWith("files/"))
             {
@@ -105,6 +104,7 @@ namespace Stubs
                 return File.Exists(file) ? File.ReadAllBytes(file) : null;
             }
 
+            var releases = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(File.ReadAllText(Path.Combine(_folder, "catalogue.json")));
             string text = null;
             if (path == "webinterface/api/update")
                 text = Update(releases, HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd()));
