@@ -42,13 +42,7 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
         /// </summary>
         public IniSection AddSection(string name)
         {
-            var section = FindByName(_sections, name, s => s.Name);
-            if (section == null)
-            {
-                section = new IniSection(name);
-                _sections.Add(section);
-            }
-            return section;
+            return FindOrAdd(_sections, name, s => s.Name, n => new IniSection(n));
         }
 
         public void RemoveAllSections()
@@ -95,6 +89,17 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
             return items.FirstOrDefault(item => string.Equals(nameOf(item), name, StringComparison.OrdinalIgnoreCase));
         }
 
+        private static T FindOrAdd<T>(List<T> items, string name, Func<T, string> nameOf, Func<string, T> create)
+        {
+            var item = FindByName(items, name, nameOf);
+            if (item == null)
+            {
+                item = create(name);
+                items.Add(item);
+            }
+            return item;
+        }
+
         public class IniSection
         {
             private readonly List<IniKey> _keys = new List<IniKey>();
@@ -116,13 +121,7 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
             /// </summary>
             public IniKey AddKey(string name)
             {
-                var key = FindByName(_keys, name, k => k.Name);
-                if (key == null)
-                {
-                    key = new IniKey(name);
-                    _keys.Add(key);
-                }
-                return key;
+                return FindOrAdd(_keys, name, k => k.Name, n => new IniKey(n));
             }
         }
 
