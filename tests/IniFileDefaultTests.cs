@@ -82,7 +82,54 @@ public class IniFileDefaultTests : IDisposable
         _settings.Close();
 
         Assert.Contains("NAME=closed", File.ReadAllLines("#27"));
-        var saveThread = (Thread) typeof(IniFileDefault).GetField("_saveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_settings);
-        Assert.True(saveThread.Join(5000));
+        Assert.True(SaveThreadOf(_settings).Join(5000));
+    }
+
+    private static Thread SaveThreadOf(IniFileDefault settings)
+    {
+        return (Thread) typeof(IniFileDefault).GetField("_saveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(settings);
+    }
+
+    [Fact]
+    public void LoadRestoresAnInvalidFileFromTheBackupFolder()
+    {
+        _settings.Close();
+        File.WriteAllText(Path.Combine("backup", "#401"), "saved");
+        File.WriteAllText("#27", "broken\0");
+
+        new IniFileDefault().Close();
+
+        Assert.Equal("saved", File.ReadAllText("#27"));
+    }
+
+    [Fact]
+    public void AnUnwritableSettingsPathLoadsTheFallbackFileOfEarlierStarts()
+    {
+        _settings.Close();
+        // A folder in the settings file's place makes creating it fail with access denied.
+        File.Delete("#27");
+        Directory.CreateDirectory("#27");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _folder);
+        Directory.CreateDirectory("#412");
+        File.WriteAllText(Path.Combine("#412", "#27"), "#452");
+
+        var fallback = new IniFileDefault();
+        fallback.Close();
+
+        Assert.Equal(Path.Combine(_folder, "#412", "#27"), fallback.FileName);
+        Assert.False(fallback.Empty);
+    }
+
+    [Fact]
+    public void ATimerSaveThatFailsKeepsTheSaveThreadAndTheChangesPending()
+    {
+        _settings.HasPendingChanges = true;
+
+        // Held past the save thread's 30 second wait, so its save finds the file locked.
+        using (new FileStream("#27", FileMode.Open, FileAccess.Read, FileShare.None))
+            Thread.Sleep(31000);
+
+        Assert.True(_settings.HasPendingChanges);
+        Assert.True(SaveThreadOf(_settings).IsAlive);
     }
 }

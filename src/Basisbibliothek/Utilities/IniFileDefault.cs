@@ -127,11 +127,12 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
             {
                 for (var i = 0; i < 5; i++)
                 {
-                    var file =
-                        Directory.EnumerateFiles(Path.GetFullPath(Path.Combine(BACKUP_FOLDER, StringTable.GetString(377))),
+                    var subfolder = Path.GetFullPath(Path.Combine(BACKUP_FOLDER, StringTable.GetString(377)));
+                    var file = !Directory.Exists(subfolder) ? null :
+                        Directory.EnumerateFiles(subfolder,
                             StringTable.GetString(382)).OrderByDescending(path => new FileInfo(path).LastWriteTimeUtc).FirstOrDefault();
-                    // Falls back to files directly in the backup folder when the subfolder yields
-                    // none.
+                    // Falls back to files directly in the backup folder when the subfolder is
+                    // missing or yields none.
                     if (file == null)
                         file =
                             Directory.EnumerateFiles(BACKUP_FOLDER, StringTable.GetString(401)).OrderByDescending(path => new FileInfo(path).LastWriteTimeUtc).FirstOrDefault();
@@ -183,10 +184,11 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                     fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StringTable.GetString(412), StringTable.GetString(27));
 
                     Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-                    File.Create(fileName).Close();
+                    // Opened, not created, so the file that earlier starts saved there is kept.
+                    File.Open(fileName, FileMode.OpenOrCreate).Close();
                 }
-                // A newly created file is written back through Save after parsing, which also runs
-                // backUp.
+                // A newly created or fallback file is written back through Save after parsing,
+                // which also runs backUp.
                 loadDefault = true;
             }
 
@@ -228,8 +230,8 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                     match = content.Match(line);
                     const char SplitBy = '=';
                     // The key name is the text before the first '=' and is upper-cased; the value
-                    // is the text between the first and second '='.
-                    var parts = match.Groups[0].Value.ToString().Split(SplitBy);
+                    // is all the text after it.
+                    var parts = match.Groups[0].Value.ToString().Split(new[] { SplitBy }, 2);
 
                     currentSection.AddKey(parts[0].ToUpper()).Value = parts[1];
                 }
@@ -265,7 +267,20 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                         break;
 
                     if (HasPendingChanges)
-                        Save(FileName);
+                    {
+                        // A failed save, such as on a locked file, leaves the changes pending for
+                        // the next round or Close instead of ending the thread and the process.
+                        try
+                        {
+                            Save(FileName);
+                        }
+                        catch (IOException)
+                        {
+                        }
+                        catch (UnauthorizedAccessException)
+                        {
+                        }
+                    }
                 }
             }
             catch (ThreadInterruptedException)
