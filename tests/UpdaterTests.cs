@@ -113,6 +113,38 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void DownloadReportsAFailedDownloadAndTheNextDownloadWaitsForItsOwnFile()
+    {
+        File.WriteAllText(Path.Combine(_folder, "new.bin"), "Valantia 2.0 build");
+        Serve("[{'branch':'Valantia','version':'2.0.0.0','channel':1,'file':'missing.bin','serverVersion':'5.0','clientVersion':'2.0'}]");
+        // A domain that has run the example keeps it as the entry assembly whose file version the
+        // updater sends; without arguments the example only prints its usage.
+        var domain = AppDomain.CreateDomain("example", null, AppDomain.CurrentDomain.SetupInformation);
+        domain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdaterExample.exe"));
+        domain.SetData("prefix", _prefix);
+        domain.SetData("folder", _folder);
+
+        domain.DoCallBack(DownloadTwice);
+
+        Assert.Equal(new[] { false, true }, (bool[]) domain.GetData("results"));
+        Assert.Equal("Valantia 2.0 build", File.ReadAllText(Path.Combine(_folder, "download.bin")));
+        AppDomain.Unload(domain);
+    }
+
+    private static void DownloadTwice()
+    {
+        var prefix = (string) AppDomain.CurrentDomain.GetData("prefix");
+        var folder = (string) AppDomain.CurrentDomain.GetData("folder");
+        var updater = new TorleLixUpdater(null, null, null);
+
+        var missing = updater.downloadNewVersion(prefix, Path.Combine(folder, "download.bin"), TorleLixUpdater.BotCodeName, UpdateChannel.Release, "hwid");
+        File.WriteAllText(Path.Combine(folder, "catalogue.json"), "[{'branch':'Valantia','version':'2.0.0.0','channel':1,'file':'new.bin','serverVersion':'5.0','clientVersion':'2.0'}]");
+        var found = updater.downloadNewVersion(prefix, Path.Combine(folder, "download.bin"), TorleLixUpdater.BotCodeName, UpdateChannel.Release, "hwid");
+
+        AppDomain.CurrentDomain.SetData("results", new[] { missing, found });
+    }
+
+    [Fact]
     public void ExampleReportsTheServerOfflineWhenNothingListens()
     {
         var output = RunExample(_prefix, Path.Combine(_folder, "download.bin"));

@@ -45,9 +45,12 @@ namespace UpdaterExample
 
             if (found)
             {
-                updater.downloadNewVersion(baseURI, file, TorleLixUpdater.BotCodeName, channel, hwid);
+                var downloaded = updater.downloadNewVersion(baseURI, file, TorleLixUpdater.BotCodeName, channel, hwid);
                 Console.WriteLine();
-                Console.WriteLine("Downloaded {0} bytes into {1}", new FileInfo(file).Length, file);
+                if (downloaded)
+                    Console.WriteLine("Downloaded {0} bytes into {1}", new FileInfo(file).Length, file);
+                else
+                    Console.WriteLine("Download failed");
             }
 
             settings.AddSection("UPDATER").AddKey("LASTCHECK").Value = DateTime.Now.ToString("s");

@@ -45,7 +45,8 @@ namespace de.torlelix.TorleLix_NG.Updater
         }
         private bool isAPIServerConnected;
 
-        private bool isDownloadComplete = false;
+        private volatile bool isDownloadComplete = false;
+        private Exception downloadError;
 
         public bool FoundNewVersion { get; protected set; } = false;
 
@@ -61,6 +62,8 @@ namespace de.torlelix.TorleLix_NG.Updater
         {
             // Initialize the webclient for later usage
             _web = new WebClient();
+            _web.DownloadProgressChanged += (sender, e) => Console.Write(e.ProgressPercentage); // Updates download progress in bottom right corner of old updater
+            _web.DownloadFileCompleted += _web_DownloadFileCompleted;
 
             if (!string.IsNullOrEmpty(proxy)) // If proxy set
             {
@@ -244,7 +247,8 @@ namespace de.torlelix.TorleLix_NG.Updater
         /// <param name="file">Filename to save the new File in. Make sure writing permissions are there.</param>
         /// <param name="WhatToUpdate">Codename of the program to update, e.g. Eos for BasisBot, Valantia for FarmBot</param>
         /// <param name="channel">Channel to get a valid download link, e.g. Channel of a beta version is Beta.</param>
-        public void downloadNewVersion(string baseURI, string file, string WhatToUpdate, UpdateChannel channel, string hwid)
+        /// <returns>True if the new version was saved into the file, otherwise false</returns>
+        public bool downloadNewVersion(string baseURI, string file, string WhatToUpdate, UpdateChannel channel, string hwid)
         {
             if (getAPIServerConnected)
             {
@@ -270,9 +274,8 @@ namespace de.torlelix.TorleLix_NG.Updater
                         try
                         {
                             fileCheck(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite).Close();
-                            _web.DownloadProgressChanged += (sender, e) => Console.Write(e.ProgressPercentage); // Updates download progress in bottom right corner of old updater
-                            _web.DownloadFileCompleted += _web_DownloadFileCompleted;
                             string new_url = Encoding.UTF8.GetString(response);
+                            isDownloadComplete = false;
                             _web.DownloadFileAsync(new Uri(new_url), file, 1);
                             while (!isDownloadComplete)
                             {
@@ -280,6 +283,10 @@ namespace de.torlelix.TorleLix_NG.Updater
                                 // Waiting 1s and ask again check again
                                 System.Threading.Thread.Sleep(1000);
                             }
+                            // The completion handler runs on another thread, so its error is thrown here.
+                            if (downloadError != null)
+                                throw downloadError;
+                            return true;
                         }
                         catch (Exception ex) 
                         {
@@ -294,6 +301,7 @@ namespace de.torlelix.TorleLix_NG.Updater
                 }
 
             }
+            return false;
         }
 
         /// <summary>
@@ -422,8 +430,7 @@ namespace de.torlelix.TorleLix_NG.Updater
 
         private void _web_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            if (e.Error != null)
-                throw e.Error;
+            downloadError = e.Error;
             isDownloadComplete = true;
         }
     }
