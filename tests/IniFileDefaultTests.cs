@@ -127,7 +127,7 @@ public class IniFileDefaultTests : IDisposable
 
         // Held past the save thread's 30 second wait, so its save finds the file locked.
         using (new FileStream("#27", FileMode.Open, FileAccess.Read, FileShare.None))
-            Thread.Sleep(31000);
+            Thread.Sleep(32000);
 
         Assert.True(_settings.HasPendingChanges);
         Assert.True(SaveThreadOf(_settings).IsAlive);
