@@ -177,7 +177,7 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                     // Closed at once to release the handle before the StreamReader opens the file.
                     File.Create(fileName).Close();
                 }
-                catch (UnauthorizedAccessException uae1)
+                catch (UnauthorizedAccessException)
                 {
                     // When access is denied, the file moves to the application data folder, and
                     // fileName is reassigned so FileName points there.
@@ -231,7 +231,7 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                     const char SplitBy = '=';
                     // The key name is the text before the first '=' and is upper-cased; the value
                     // is all the text after it.
-                    var parts = match.Groups[0].Value.ToString().Split(new[] { SplitBy }, 2);
+                    var parts = match.Groups[0].Value.Split(new[] { SplitBy }, 2);
 
                     currentSection.AddKey(parts[0].ToUpper()).Value = parts[1];
                 }
@@ -309,7 +309,7 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                     }
                 }
             }
-            catch (UnauthorizedAccessException uae2)
+            catch (UnauthorizedAccessException)
             {
                 backupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StringTable.GetString(412), BACKUP_FOLDER);
 
@@ -318,7 +318,7 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                     //Generate Folder if it doesnt exsist
                     if (!Directory.Exists(backupDir))
                     {
-                        var currDir = Directory.CreateDirectory(backupDir);
+                        Directory.CreateDirectory(backupDir);
                     }
                 }
             }
@@ -329,12 +329,12 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                 if (File.Exists(FileName))
                 {
                     File.Copy(FileName, FileName + ".temp", true);
-                    int maxvalue;
-                    // TryParse leaves maxvalue at 0 for a missing or non-numeric setting, which
+                    int maxBackups;
+                    // TryParse leaves maxBackups at 0 for a missing or non-numeric setting, which
                     // turns off dated copies.
-                    Int32.TryParse(GetKeyValue(StringTable.GetString(42), StringTable.GetString(582)), out maxvalue);
+                    Int32.TryParse(GetKeyValue(StringTable.GetString(42), StringTable.GetString(582)), out maxBackups);
 
-                    if (!onlyTemp && maxvalue > 0 && !Empty)
+                    if (!onlyTemp && maxBackups > 0 && !Empty)
                     {
                         var shortName = Path.GetFileName(FileName);
                         File.Copy(FileName, Path.Combine(backupDir, DateTime.Now.ToString(StringTable.GetString(615)) + shortName), true);
@@ -343,8 +343,8 @@ namespace de.torlelix.TorleLix_NG.Basisbibliothek.Utilities
                         // ordered oldest first by creation time, so with a limit of 3 and 5 copies
                         // the two oldest are deleted.
                         var backups = Directory.GetFiles(backupDir, "*" + shortName).OrderBy(path => new FileInfo(path).CreationTime).ToArray();
-                        if (backups.Count() > maxvalue)
-                            for (var i = 0; i < backups.Count() - maxvalue; i++)
+                        if (backups.Count() > maxBackups)
+                            for (var i = 0; i < backups.Count() - maxBackups; i++)
                                 File.Delete(backups[i]);
                     }
                 }
