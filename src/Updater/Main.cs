@@ -32,7 +32,7 @@ namespace de.torlelix.TorleLix_NG.Updater
             get
             {
                 // Inplace check for OS
-                if (!isAPIServerConnected)
+                if (!connectsDisabled)
                 {
                     if (!HttpsSupport)
                     {
@@ -40,10 +40,10 @@ namespace de.torlelix.TorleLix_NG.Updater
                         disableConnects();
                     }
                 }
-                return !isAPIServerConnected;
+                return !connectsDisabled;
             }
         }
-        private bool isAPIServerConnected;
+        private bool connectsDisabled;
 
         private volatile bool isDownloadComplete = false;
         private Exception downloadError;
@@ -196,7 +196,7 @@ namespace de.torlelix.TorleLix_NG.Updater
         /// <summary>
         /// Gets the new Version's Link for downloading.
         /// </summary>
-        /// <param name="baseURI">BaseURL for the api calls. (e.g. https://s2.torlelix.de)/param>
+        /// <param name="baseURI">BaseURL for the api calls. (e.g. https://s2.torlelix.de)</param>
         /// <param name="WhatToUpdate">Codename of the program to update, e.g. Eos for BasisBot, Valantia for FarmBot</param>
         /// <param name="channel">Channel to get a valid download link, e.g. Channel of a beta version is Beta.</param>
         /// <returns></returns>
@@ -243,7 +243,7 @@ namespace de.torlelix.TorleLix_NG.Updater
         /// <summary>
         /// Downloads the new Version and saves it into the given file.
         /// </summary>
-        /// <param name="baseURI">BaseURL for the api calls. (e.g. https://s2.torlelix.de)/param>
+        /// <param name="baseURI">BaseURL for the api calls. (e.g. https://s2.torlelix.de)</param>
         /// <param name="file">Filename to save the new File in. Make sure writing permissions are there.</param>
         /// <param name="WhatToUpdate">Codename of the program to update, e.g. Eos for BasisBot, Valantia for FarmBot</param>
         /// <param name="channel">Channel to get a valid download link, e.g. Channel of a beta version is Beta.</param>
@@ -274,9 +274,9 @@ namespace de.torlelix.TorleLix_NG.Updater
                         try
                         {
                             fileCheck(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite).Close();
-                            string new_url = Encoding.UTF8.GetString(response);
+                            string newUrl = Encoding.UTF8.GetString(response);
                             isDownloadComplete = false;
-                            _web.DownloadFileAsync(new Uri(new_url), file, 1);
+                            _web.DownloadFileAsync(new Uri(newUrl), file, 1);
                             while (!isDownloadComplete)
                             {
                                 // File not fully downloaded yet...
@@ -309,17 +309,17 @@ namespace de.torlelix.TorleLix_NG.Updater
         /// </summary>
         /// <param name="filename">Filename to open</param>
         /// <param name="mode">Mode to use: e.g. Open, metadata, create. Warning: Not all modes allowed</param>
-        /// <param name="files">combination of Read & Write</param>
+        /// <param name="access">combination of Read & Write</param>
         /// <param name="share">restrictions for other locks</param>
         /// <returns>FileStream if data can be received, otherwise null</returns>
-        private FileStream fileCheck(string filename, FileMode mode, FileAccess files, FileShare share)
+        private FileStream fileCheck(string filename, FileMode mode, FileAccess access, FileShare share)
         {
             // tryout 10 times
             for (int i = 0; i < 10; i++)
             {
                 try
                 {
-                    return new FileStream(filename, mode, files, share);
+                    return new FileStream(filename, mode, access, share);
                 }
                 catch (IOException)
                 {
@@ -379,7 +379,7 @@ namespace de.torlelix.TorleLix_NG.Updater
         /// <summary>
         /// Gets all the changelogs of the player's channel
         /// </summary>
-        /// <param name="baseURI">BaseURL for the api calls. (e.g. https://s2.torlelix.de)/param>
+        /// <param name="baseURI">BaseURL for the api calls. (e.g. https://s2.torlelix.de)</param>
         /// <returns>A dictionary containing the mapping of all changelogs. <branchname, additional info></returns>
         public Dictionary<string, ChangelogInfo> getChangelogs(string baseURI, string hwid)
         {
@@ -398,16 +398,16 @@ namespace de.torlelix.TorleLix_NG.Updater
                     lock (weblock)
                     {
                         var response = _web.UploadValues(baseURI + scriptName, "POST", param);
-                        List<Dictionary<string, string>> output = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(Encoding.UTF8.GetString(response));
+                        List<Dictionary<string, string>> entries = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(Encoding.UTF8.GetString(response));
 
-                        var output2 = new Dictionary<string, ChangelogInfo>();
+                        var changelogs = new Dictionary<string, ChangelogInfo>();
 
-                        foreach (var it in output)
+                        foreach (var it in entries)
                         {
-                            output2.Add(it["branch"], new ChangelogInfo(it));
+                            changelogs.Add(it["branch"], new ChangelogInfo(it));
                         }
 
-                        return output2;
+                        return changelogs;
                     }
                 }
                 catch (Exception)
@@ -425,7 +425,7 @@ namespace de.torlelix.TorleLix_NG.Updater
         /// <param name="errorMessage">Unused error message</param>
         protected virtual void disableConnects(string errorMessage = "")
         {
-            isAPIServerConnected = true;
+            connectsDisabled = true;
         }
 
         private void _web_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
